@@ -100,12 +100,7 @@ namespace Pelveno
                     if (up.UpdateSelf(manifest, Application.ExecutablePath))
                     {
                         log.WriteLine("SELF-UPDATE downloaded, restarting");
-                        string newExe = Application.ExecutablePath + ".new";
-                        // The ".new" copy is started with this process id and the current path, so
-                        // it waits for this process to exit and then copies itself over the path.
-                        Process.Start(new ProcessStartInfo(newExe,
-                            "--self-update " + Process.GetCurrentProcess().Id + " \"" + Application.ExecutablePath + "\"")
-                        { UseShellExecute = false, WorkingDirectory = dir });
+                        StartNewPatcher();
                         return 2;
                     }
                     var sw = Stopwatch.StartNew();
@@ -119,6 +114,17 @@ namespace Pelveno
                     return 1;
                 }
             }
+        }
+
+        /// <summary>Porneste copia ".new" descarcata de Updater.UpdateSelf; the caller then exits.</summary>
+        internal static void StartNewPatcher()
+        {
+            string newExe = Application.ExecutablePath + ".new";
+            // The ".new" copy is started with this process id and the current path, so
+            // it waits for this process to exit and then copies itself over the path.
+            Process.Start(new ProcessStartInfo(newExe,
+                "--self-update " + Process.GetCurrentProcess().Id + " \"" + Application.ExecutablePath + "\"")
+            { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Application.ExecutablePath) });
         }
 
         /// <summary>Copia noua peste executabilul tinta dupa ce procesul vechi termina si porneste.</summary>
