@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -213,7 +214,7 @@ namespace Pelveno
         }
 
         /// <summary>Scrie randurile unul sub altul, rupte la latimea zonei, cat incap.</summary>
-        private void Lines(Graphics g, System.Collections.Generic.IEnumerable<string> lines, RectangleF area)
+        private void Lines(Graphics g, IEnumerable<string> lines, RectangleF area)
         {
             float y = area.Top;
             foreach (string line in lines)
