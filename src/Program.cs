@@ -14,7 +14,7 @@ namespace Pelveno
         [STAThread]
         private static int Main(string[] args)
         {
-            // TLS 1.2 manual (poze pe Win 7 implicit e vechi), cu cereri paralele
+            // TLS 1.2 manual (pe Win 7 implicit e vechi), cu cereri paralele
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             // Allows up to four parallel connections to one host; the framework's default for
             // client apps is two.

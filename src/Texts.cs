@@ -6,7 +6,7 @@ using System.IO;
 namespace Pelveno
 {
     /// <summary>
-    /// Textele patcher-ului in cele 12 limbi ale joculului, in ordinea listei din setari:
+    /// Textele patcher-ului in cele 12 limbi ale jocului, in ordinea listei din setari:
     /// 0 ro, 1 en, 2 de, 3 es, 4 fr, 5 gr, 6 hu, 7 it, 8 pl, 9 pt, 10 tr, 11 cs.
     /// Limba campaniei vine din data/locale.cfg (ro/en/de/es/fr/gr/hu/it/pl/pt/tr/cz); fara
     /// el, se foloseste limba sistemului de operare.
